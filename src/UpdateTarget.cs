@@ -1,0 +1,12 @@
+namespace Virtonex
+{
+	/// <summary>
+	/// What the updater is installing now
+	/// </summary>
+	public enum UpdateTarget
+	{
+		None,
+		Launcher,
+		Client
+	} //UpdateTarget
+}
