@@ -320,8 +320,6 @@ namespace Virtonex
 			System.Console.WriteLine("Start install to " + targetInstallDirectory);
 			try
 			{
-				ClearDirectory(targetInstallDirectory);
-
 				var webClient = new WebClient();
 				webClient.DownloadFileCompleted += DownloadGameCompletedCallback;
 				webClient.DownloadProgressChanged += WebClient_DownloadProgressChanged;
@@ -345,6 +343,7 @@ namespace Virtonex
 			catch (Exception ex)
 			{
 				MessageBox.Show("Error installing files: " + ex);
+				_updateTarget = UpdateTarget.None;
             }
 		}
 
@@ -365,21 +364,25 @@ namespace Virtonex
 				switch (_updateTarget)
 				{
 				case UpdateTarget.Launcher:
-					var zip = ZipFile.Read(_downloadedLauncherArchiveFilePath, new ReadOptions());
-					zip.AlternateEncoding = Encoding.UTF8;
-					zip.AlternateEncodingUsage = ZipOption.AsNecessary;
-					zip.ExtractProgress += Zip_ExtractProgress;
-					await Task.Run(() => zip.ExtractAll(_launcherPath, ExtractExistingFileAction.OverwriteSilently));
-					zip.Dispose();
+					using (var zip = ZipFile.Read(_downloadedLauncherArchiveFilePath, new ReadOptions()))
+					{
+						zip.AlternateEncoding = Encoding.UTF8;
+						zip.AlternateEncodingUsage = ZipOption.AsNecessary;
+						zip.ExtractProgress += Zip_ExtractProgress;
+						ClearDirectory(_launcherPath);
+						await Task.Run(() => zip.ExtractAll(_launcherPath, ExtractExistingFileAction.OverwriteSilently));
+					}
 					Registry.SetValue(_registryRoot, "launcherVersion", _remoteLauncherVersion.ToString(), RegistryValueKind.String);
 					break;
 				case UpdateTarget.Client:
-					var zip2 = ZipFile.Read(_downloadedClientArchiveFilePath, new ReadOptions());
-					zip2.AlternateEncoding = Encoding.UTF8;
-					zip2.AlternateEncodingUsage = ZipOption.AsNecessary;
-					zip2.ExtractProgress += Zip_ExtractProgress;
-					await Task.Run(() => zip2.ExtractAll(_clientPath, ExtractExistingFileAction.OverwriteSilently));
-					zip2.Dispose();
+					using (var zip2 = ZipFile.Read(_downloadedClientArchiveFilePath, new ReadOptions()))
+					{
+						zip2.AlternateEncoding = Encoding.UTF8;
+						zip2.AlternateEncodingUsage = ZipOption.AsNecessary;
+						zip2.ExtractProgress += Zip_ExtractProgress;
+						ClearDirectory(_clientPath);
+						await Task.Run(() => zip2.ExtractAll(_clientPath, ExtractExistingFileAction.OverwriteSilently));
+					}
 					Registry.SetValue(_registryRoot, "clientVersion", _remoteClientVersion.ToString(), RegistryValueKind.String);
 					break;
 				default: 
@@ -390,6 +393,7 @@ namespace Virtonex
 			catch (Exception ex)
 			{
 				MessageBox.Show("Error finishing download: " + ex);
+				_updateTarget = UpdateTarget.None;
 			}
 		}
 
