@@ -71,7 +71,7 @@ namespace Virtonex
 
 			if (!_activated)
 			{
-				MainWindow.Activated += OnMainWindowFirsActivated;
+				MainWindow.Activated += OnMainWindowFirstActivated;
 
 				_activated = true;
 			}
@@ -82,9 +82,9 @@ namespace Virtonex
 		/// </summary>
 		/// <param name="sender">sender</param>
 		/// <param name="args">args</param>
-		private void OnMainWindowFirsActivated(object sender, EventArgs args)
+		private void OnMainWindowFirstActivated(object sender, EventArgs args)
 		{
-			MainWindow.Activated -= OnMainWindowFirsActivated;
+			MainWindow.Activated -= OnMainWindowFirstActivated;
 			_mainWindow = (sender as MainWindow);
 
 			Dispatcher.BeginInvoke(DispatcherPriority.Background, new UpdateTaskDelegate(CheckUpdatesProcess));
@@ -375,13 +375,13 @@ namespace Virtonex
 					Registry.SetValue(_registryRoot, "launcherVersion", _remoteLauncherVersion.ToString(), RegistryValueKind.String);
 					break;
 				case UpdateTarget.Client:
-					using (var zip2 = ZipFile.Read(_downloadedClientArchiveFilePath, new ReadOptions()))
+					using (var zip = ZipFile.Read(_downloadedClientArchiveFilePath, new ReadOptions()))
 					{
-						zip2.AlternateEncoding = Encoding.UTF8;
-						zip2.AlternateEncodingUsage = ZipOption.AsNecessary;
-						zip2.ExtractProgress += Zip_ExtractProgress;
+						zip.AlternateEncoding = Encoding.UTF8;
+						zip.AlternateEncodingUsage = ZipOption.AsNecessary;
+						zip.ExtractProgress += Zip_ExtractProgress;
 						ClearDirectory(_clientPath);
-						await Task.Run(() => zip2.ExtractAll(_clientPath, ExtractExistingFileAction.OverwriteSilently));
+						await Task.Run(() => zip.ExtractAll(_clientPath, ExtractExistingFileAction.OverwriteSilently));
 					}
 					Registry.SetValue(_registryRoot, "clientVersion", _remoteClientVersion.ToString(), RegistryValueKind.String);
 					break;
@@ -416,9 +416,9 @@ namespace Virtonex
                 Directory.Delete(directoryPath, true);
                 return;
             }
-			DirectoryInfo downloadedMessageInfo = new DirectoryInfo(directoryPath);
-			foreach (FileInfo file in downloadedMessageInfo.GetFiles()) file.Delete();
-			foreach (DirectoryInfo subDirectory in downloadedMessageInfo.GetDirectories()) Directory.Delete(subDirectory.FullName, true);
+			DirectoryInfo directoryInfo = new DirectoryInfo(directoryPath);
+			foreach (FileInfo file in directoryInfo.GetFiles()) file.Delete();
+			foreach (DirectoryInfo subDirectory in directoryInfo.GetDirectories()) Directory.Delete(subDirectory.FullName, true);
 		}
 
 		#endregion //Updater
