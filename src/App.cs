@@ -85,7 +85,7 @@ namespace Virtonex
 		private void OnMainWindowFirstActivated(object sender, EventArgs args)
 		{
 			MainWindow.Activated -= OnMainWindowFirstActivated;
-			_mainWindow = (sender as MainWindow);
+			_mainWindow = sender as MainWindow;
 
 			Dispatcher.BeginInvoke(DispatcherPriority.Background, new UpdateTaskDelegate(CheckUpdatesProcess));
 		}
@@ -189,17 +189,14 @@ namespace Virtonex
 			//if OK
 			string launcherVersionString = Registry.GetValue(_registryRoot, "launcherVersion", "") as string;
             string clientVersionString = Registry.GetValue(_registryRoot, "clientVersion", "") as string;
-            string installerPathString = Registry.GetValue(_registryRoot, "installerPath", "") as string;
-			string launcherPathString = Registry.GetValue(_registryRoot, "launcherPath", "") as string;
-			string clientPathString = Registry.GetValue(_registryRoot, "clientPath", "") as string;
 
 			_currentInstallerVersion = new Version(installerVersionString);
 			_currentLauncherVersion = new Version(launcherVersionString);
             _currentClientVersion = new Version(clientVersionString);
 
-            _installerPath = installerPathString;
-			_launcherPath = launcherPathString;
-			_clientPath = clientPathString;
+            _installerPath = Registry.GetValue(_registryRoot, "installerPath", "") as string;
+			_launcherPath = Registry.GetValue(_registryRoot, "launcherPath", "") as string;
+			_clientPath = Registry.GetValue(_registryRoot, "clientPath", "") as string;
         }
 
 		/// <summary>
@@ -292,7 +289,7 @@ namespace Virtonex
 			try
 			{
 				var client = new WebClient();
-				return (new Version(client.DownloadString(pathToRemoteVersionFile)));
+				return new Version(client.DownloadString(pathToRemoteVersionFile));
 			}
 			catch (Exception ex)
 			{
@@ -317,7 +314,7 @@ namespace Virtonex
 		/// <param name="remoteFilePath">downloaded file</param>
 		private void InstallUpdateFiles(string targetInstallDirectory, string remoteFilePath)
 		{
-			System.Console.WriteLine("Start install to " + targetInstallDirectory);
+			Console.WriteLine("Start install to " + targetInstallDirectory);
 			try
 			{
 				var webClient = new WebClient();
